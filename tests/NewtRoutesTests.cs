@@ -1,0 +1,110 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using RoR2;
+using RoR2.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The stand-ins keep static state, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NewtRoutes.Tests
+{
+    // Reads the console log and leaves nothing loaded behind.
+    public sealed class NewtRoutesTests : IDisposable
+    {
+        private static readonly Vector3 First = new(10f, 0f, 5f);
+        private static readonly Vector3 Second = new(-20f, 3f, 8f);
+        private static readonly Vector3 Decoration = new(4f, 0f, 4f);
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter log = new();
+
+        public NewtRoutesTests() => Console.SetOut(log);
+
+        public void Dispose()
+        {
+            Object.Destroy(Run.instance?.gameObject);
+            while (SceneManager.sceneCount > 0)
+                SceneManager.UnloadScene(SceneManager.GetSceneAt(0));
+            Object.Destroy(Chainloader.ManagerObject);
+            Chainloader.PluginInfos.Clear();
+            Console.SetOut(console);
+        }
+
+        private static BaseUnityPlugin Plugin => Chainloader.PluginInfos[NewtRoutesPlugin.Guid].Instance;
+        private static GameObject FirstMarker => Host.Roots("NewtRoutes_Candidate")[0];
+
+        private static Vector3[] MarkerSpots() =>
+            Host.Roots("NewtRoutes_Candidate").Select(marker => marker.transform.position - Vector3.up * 2f).ToArray();
+
+        // Loads the plug-in, starts a run and a stage on the given objects, and steps one frame.
+        private static void StartStage(params GameObject[] roots)
+        {
+            Chainloader.LoadPlugins(typeof(NewtRoutesPlugin));
+            new GameObject("Run").AddComponent<Run>();
+            SceneManager.LoadScene(roots);
+            Stage.Begin("golemplains");
+            MonoBehaviour.StepFrame();
+        }
+
+        private static void StartTwoAltarStage() =>
+            StartStage(Host.Altar(First), Host.Altar(Second, active: false), Host.Model("mdlNewtStatue (1)", Decoration));
+
+        [Fact]
+        public void LoadingBindsIconScaleAndLogsTheVersion()
+        {
+            Chainloader.LoadPlugins(typeof(NewtRoutesPlugin));
+
+            Assert.Equal(0.5f, Plugin.Config.Bind("Markers", "IconScale", 0f).Value);
+            Assert.Contains("[Info : ShowAllPossibleNewtLocations] ShowAllPossibleNewtLocations 1.1.0", log.ToString());
+        }
+
+        [Fact]
+        public void AStageMarksItsRealAltarsInactiveOnesTooWithTheGameIndicatorInCyan()
+        {
+            StartTwoAltarStage();
+
+            Assert.Equal(new[] { First, Second }, MarkerSpots());
+            Assert.Null(FirstMarker.GetComponent<PositionIndicator>().targetTransform);
+            Assert.Equal(new Vector3(0.5f, 0.5f, 0.5f), FirstMarker.transform.localScale);
+            var charge = FirstMarker.GetComponentsInChildren<ChargeIndicatorController>(true).Single();
+            Assert.False(charge.enabled);
+            Assert.False(charge.chargingText.gameObject.activeSelf);
+            var icon = charge.iconSprites.Single();
+            Assert.Same(LegacyResourcesAPI.Load<Sprite>("Textures/MiscIcons/texShopPortalIcon"), icon.sprite);
+            Assert.Equal(Color.cyan, icon.color);
+        }
+
+        [Fact]
+        public void AcceptsTheThreeAltarModelNamesOnly()
+        {
+            Assert.All(new[] { "mdlNewtStatue", "mdlNewtStatue(Clone)", "mdlNewtStatue (2)" },
+                name => Assert.True(CandidateCollector.IsAltarModel(name)));
+            Assert.False(CandidateCollector.IsAltarModel("mdlNewtStatueBroken"));
+            Assert.False(CandidateCollector.IsAltarModel(null));
+        }
+
+        [Fact]
+        public void MergesSpotsUnderHalfAUnitApartAndDropsNaNOrInfinity()
+        {
+            var points = new List<Vector3> { new(0f, 0f, 0f) };
+
+            Assert.False(CandidateCollector.AddUnique(points, new(0.4f, 0f, 0f)));
+            Assert.True(CandidateCollector.AddUnique(points, new(0f, 0.6f, 0f)));
+            Assert.False(CandidateCollector.AddUnique(points, new(float.NaN, 5f, 5f)));
+            Assert.False(CandidateCollector.AddUnique(points, new(5f, float.PositiveInfinity, 5f)));
+            Assert.Equal(2, points.Count);
+        }
+
+        [Fact]
+        public void TheSamePointsInAnotherOrderAreNotTheSame()
+        {
+            var first = new List<Vector3> { new(0f, 0f, 0f), new(5f, 0f, 0f) };
+
+            Assert.True(CandidateCollector.SamePoints(first, new() { new(0.1f, 0f, 0f), new(5f, 0f, 0f) }));
+            Assert.False(CandidateCollector.SamePoints(first, new() { new(5f, 0f, 0f), new(0f, 0f, 0f) }));
+        }
+    }
+}
