@@ -78,6 +78,73 @@ namespace NewtRoutes.Tests
         }
 
         [Fact]
+        public void WithFewerThanTwoRealAltarsEveryModelIsMarkedLateOnesAfterTheRescanButNoneWhenExcludedOrWithoutARun()
+        {
+            StartStage(Host.Altar(First), Host.Model("mdlNewtStatue (1)", Decoration));
+            Assert.Equal(new[] { First, Decoration }, MarkerSpots());
+            Object.Instantiate(Host.Model("mdlNewtStatue", Second), Second, Quaternion.identity);
+            Host.StepFor(1.1f);
+            Assert.Equal(new[] { First, Decoration, Second }, MarkerSpots());
+            Assert.Contains("3 locais possíveis marcados (mapa sem altares do jogo suficientes; usando todos", log.ToString());
+
+            Stage.Begin("bazaar");
+            MonoBehaviour.StepFrame();
+            Assert.Empty(MarkerSpots());
+
+            Object.Destroy(Run.instance.gameObject);
+            Stage.Begin("golemplains");
+            MonoBehaviour.StepFrame();
+            Assert.Empty(MarkerSpots());
+        }
+
+        [Fact]
+        public void ChangingIconScaleRebuildsTheMarkersWithinItsRange()
+        {
+            StartTwoAltarStage();
+
+            var iconScale = Plugin.Config.Bind("Markers", "IconScale", 0f);
+            iconScale.Value = 1f;
+            Assert.Equal(new Vector3(1f, 1f, 1f), FirstMarker.transform.localScale);
+            iconScale.Value = 5f;
+            Assert.Equal(new Vector3(2f, 2f, 2f), FirstMarker.transform.localScale);
+        }
+
+        [Fact]
+        public void UnloadingASceneLeavesMarkersOverTheOtherScenesSpotsOnly()
+        {
+            var other = SceneManager.LoadScene(Host.Altar(new(50f, 0f, 0f)), Host.Altar(new(60f, 0f, 0f)));
+            StartTwoAltarStage();
+            SceneManager.UnloadScene(other);
+
+            Assert.Equal(new[] { First, Second }, MarkerSpots());
+        }
+
+        [Fact]
+        public void EndingTheRunClearsTheMarkersAndThePendingRefresh()
+        {
+            StartTwoAltarStage();
+
+            Object.Destroy(Run.instance.gameObject);
+            Assert.Empty(MarkerSpots());
+            new GameObject("Run").AddComponent<Run>();
+            Host.StepFor(1.1f);
+            Assert.Empty(MarkerSpots());
+        }
+
+        [Fact]
+        public void WithoutTheIndicatorPrefabNoMarkerIsMadeAndTheErrorIsLogged()
+        {
+            const string path = "Prefabs/PositionIndicators/TeleporterChargingPositionIndicator";
+            var prefab = LegacyResourcesAPI.assets[path];
+            LegacyResourcesAPI.assets.Remove(path);
+            StartTwoAltarStage();
+            LegacyResourcesAPI.assets[path] = prefab;
+
+            Assert.Empty(MarkerSpots());
+            Assert.Contains("[Error : ShowAllPossibleNewtLocations] Indicador nativo indisponível.", log.ToString());
+        }
+
+        [Fact]
         public void AcceptsTheThreeAltarModelNamesOnly()
         {
             Assert.All(new[] { "mdlNewtStatue", "mdlNewtStatue(Clone)", "mdlNewtStatue (2)" },
