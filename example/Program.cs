@@ -1,5 +1,6 @@
 // The start: plays the host's part through the stand-ins and prints what a player would see of each marker.
 using BepInEx.Bootstrap;
+using LocateNewt;
 using NewtRoutes;
 using RoR2;
 using RoR2.UI;
@@ -7,13 +8,15 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
-Chainloader.LoadPlugins(typeof(NewtRoutesPlugin));
+// The other add-on is a soft dependency, so the loader starts it first.
+Chainloader.LoadPlugins(typeof(LocateNewtPlugin), typeof(NewtRoutesPlugin));
 var plugin = Chainloader.PluginInfos[NewtRoutesPlugin.Guid].Instance;
 var run = new GameObject("Run").AddComponent<Run>();
 var scene = SceneManager.LoadScene(Host.Altar(new(10f, 0f, 5f)), Host.Altar(new(-20f, 3f, 8f)),
     Host.Altar(new(0f, 5f, -30f), active: false), Host.Model("mdlNewtStatue (1)", new(4f, 0f, 4f)));
 Stage.Begin("golemplains");
 Host.StepFor(1.2f);
+Console.WriteLine($"LocateNewt indicators: {Host.Roots("TeleporterChargingPositionIndicator(Clone)").Count}");
 PrintMarkers("after the stage starts");
 plugin.Config.Bind("Markers", "IconScale", 0f).Value = 1f;
 PrintMarkers("with IconScale 1");

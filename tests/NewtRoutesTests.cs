@@ -1,5 +1,6 @@
 using BepInEx;
 using BepInEx.Bootstrap;
+using LocateNewt;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
@@ -35,6 +36,7 @@ namespace NewtRoutes.Tests
 
         private static BaseUnityPlugin Plugin => Chainloader.PluginInfos[NewtRoutesPlugin.Guid].Instance;
         private static GameObject FirstMarker => Host.Roots("NewtRoutes_Candidate")[0];
+        private static int OtherAddOnIndicators => Host.Roots("TeleporterChargingPositionIndicator(Clone)").Count;
 
         private static Vector3[] MarkerSpots() =>
             Host.Roots("NewtRoutes_Candidate").Select(marker => marker.transform.position - Vector3.up * 2f).ToArray();
@@ -145,6 +147,34 @@ namespace NewtRoutes.Tests
         }
 
         [Fact]
+        public void TheOtherAddOnIsSilencedWhileThePluginIsLoadedAndHandedBackAfter()
+        {
+            Chainloader.LoadPlugins(typeof(LocateNewtPlugin));
+            SceneManager.LoadScene(Host.Altar(First));
+            Stage.Begin("golemplains");
+            Assert.Equal(1, OtherAddOnIndicators);
+
+            Chainloader.LoadPlugins(typeof(NewtRoutesPlugin));
+            Assert.Equal(0, OtherAddOnIndicators);
+            Stage.Begin("golemplains");
+            Assert.Equal(0, OtherAddOnIndicators);
+
+            Object.Destroy(Plugin);
+            Stage.Begin("golemplains");
+            Assert.Equal(1, OtherAddOnIndicators);
+        }
+
+        [Fact]
+        public void AnAddOnWithoutTheHandlerLeavesAnErrorAndTheStageIsStillMarked()
+        {
+            Chainloader.LoadPlugins(typeof(AddOnWithoutHandler));
+            StartTwoAltarStage();
+
+            Assert.Contains("[Error : ShowAllPossibleNewtLocations] Não foi possível suprimir", log.ToString());
+            Assert.Equal(new[] { First, Second }, MarkerSpots());
+        }
+
+        [Fact]
         public void AcceptsTheThreeAltarModelNamesOnly()
         {
             Assert.All(new[] { "mdlNewtStatue", "mdlNewtStatue(Clone)", "mdlNewtStatue (2)" },
@@ -172,6 +202,11 @@ namespace NewtRoutes.Tests
 
             Assert.True(CandidateCollector.SamePoints(first, new() { new(0.1f, 0f, 0f), new(5f, 0f, 0f) }));
             Assert.False(CandidateCollector.SamePoints(first, new() { new(5f, 0f, 0f), new(0f, 0f, 0f) }));
+        }
+
+        [BepInPlugin("com.yourname.NewtAltarBeacon", "LocateNewt", "0.9.0")]
+        private sealed class AddOnWithoutHandler : BaseUnityPlugin
+        {
         }
     }
 }
