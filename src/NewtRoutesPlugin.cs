@@ -152,10 +152,10 @@ namespace NewtRoutes
                 var after = GetCandidatePoints(out var usedAllModels);
                 if (!CandidateCollector.SamePoints(before, after))
                     BuildMarkers();
-                var mode = usedAllModels
+                var format = usedAllModels
                     ? "{0}: {1} locais possíveis marcados (mapa sem altares do jogo suficientes; usando todos os modelos de altar)."
                     : "{0}: {1} locais possíveis marcados.";
-                Logger.LogInfo(string.Format(mode, stage.sceneDef.baseSceneName, markers.Count));
+                Logger.LogInfo(string.Format(format, stage.sceneDef.baseSceneName, markers.Count));
             }
             refreshCoroutine = null;
         }
@@ -166,10 +166,10 @@ namespace NewtRoutes
             if (Run.instance == null || stage == null || Stage.instance != stage || stage.sceneDef == null)
                 return false;
 
-            var scene = stage.sceneDef.baseSceneName;
+            var sceneName = stage.sceneDef.baseSceneName;
             foreach (var excluded in StagesWithoutNewtAltars)
             {
-                if (string.Equals(scene, excluded, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(sceneName, excluded, System.StringComparison.OrdinalIgnoreCase))
                     return false;
             }
             return true;
